@@ -9,9 +9,9 @@ internal static class Starter
     private static int Main()
     {
         var baseDir = AppDomain.CurrentDomain.BaseDirectory;
-        var runtimeDir = Path.Combine(baseDir, "Launcher\\runtime");
+        var runtimeDir = Path.Combine(baseDir, "Launcher", "runtime");
         var runtimeExe = Path.Combine(runtimeDir, "RensaRix.exe");
-        var gameDir = Path.Combine(baseDir, "Launcher\\app").TrimEnd('\\');
+        var gameDir = Path.Combine(baseDir, "Launcher", "app").TrimEnd('\\');
 
         if (!File.Exists(runtimeExe) || !Directory.Exists(gameDir))
         {
