@@ -21,7 +21,7 @@ public class Tests
         var output = p.StandardOutput.ReadToEndAsync();
         if (box)
         {
-            var search = Process.Start(new ProcessStartInfo("xdotool", "search --sync --name RensaRix") { RedirectStandardOutput = true });
+            var search = Process.Start(new ProcessStartInfo("timeout", "30 xdotool search --sync --name RensaRix") { RedirectStandardOutput = true });
             var id = search.StandardOutput.ReadLine();
             Process.Start("xdotool", new[] { "key", "--window", id, "Return" }).WaitForExit();
         }
@@ -75,7 +75,7 @@ public class Tests
     public void VkprobeWithoutArgumentsExits2AndWritesNothing()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
-        Assert.Equal(2, Mono(new[] { Vkprobe }, "kernel32.so", cwd: dir).Code);
+        Assert.Equal(2, Mono(new[] { Vkprobe }, cwd: dir).Code);
         Assert.Empty(Directory.GetFileSystemEntries(dir));
     }
 
