@@ -7,9 +7,9 @@ using Xunit;
 public class Tests
 {
     static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-    static readonly string LauncherDir = Path.Combine(Root, "001_RensaRixLauncher/src/tools/RensaRixLauncher/bin/Debug/net48");
+    static readonly string LauncherDir = Path.Combine(Root, "src/tools/RensaRixLauncher/bin/Debug/net48");
     static readonly string Launcher = Path.Combine(LauncherDir, "RensaRixLauncher.exe");
-    static readonly string Vkprobe = Path.Combine(Root, "002_core/src/vkprobe/core/bin/Debug/net48/vkprobe.exe");
+    static readonly string Vkprobe = Path.Combine(Root, "src/vkprobe/core/bin/Debug/net48/vkprobe.exe");
     static readonly string Stubs = Path.Combine(Root, "stubs/bin");
 
     // Answers the RensaRix error box with Return when box is set.
