@@ -125,7 +125,7 @@ internal static class VkProbe {
                     return Done(0, "device", info + ",\"clear\":\"0x" + hrClear.ToString("X8")
                         + "\",\"present\":\"0x" + hrPresent.ToString("X8") + "\"");
                 } finally { Marshal.FreeHGlobal(pp); }
-            } finally { if (form != null) form.Dispose(); }
+            } finally { form.Dispose(); }
         } catch (Exception e) {
             return Done(15, "exception", ",\"error\":\"" + Esc(e.GetType().Name) + "\"");
         }
